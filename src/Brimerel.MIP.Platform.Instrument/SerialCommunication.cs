@@ -352,6 +352,27 @@ namespace Brimerel.MIP.Platform.Instrument
     }
 
     /// <summary>
+    /// Abort: drop the pending input and output.
+    /// </summary>
+    /// <returns>True, if connected, false otherwise.</returns>
+    public bool Abort()
+    {
+      lock (_receiveLock)
+      {
+        if (!IsPortConnected)
+        {
+          return false;
+        }
+
+        _serialPort.DiscardInBuffer();
+        _serialPort.DiscardOutBuffer();
+        _receivedData.Clear();
+        _inMessage = false;
+        return true;
+      }
+    }
+
+    /// <summary>
     /// Send a command.
     /// </summary>
     /// <param name="command">Command to send.</param>
