@@ -1,4 +1,3 @@
-using Brimerel.MIP.Platform.Instrument;
 using Xunit;
 
 namespace Brimerel.MIP.Platform.Instrument.Tests

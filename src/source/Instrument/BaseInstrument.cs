@@ -519,7 +519,7 @@ namespace Brimerel.MIP.Platform.Instrument
         /// <remarks>I set the serial number optional in case the handshake is written out. We don't have the serial # in that case.</remarks>
         protected string GetInLogFormat(string direction, string message, string serialNumber = "")
         {
-            var filteredMessage = message.TrimEnd(Environment.NewLine.ToCharArray());
+            var filteredMessage = message.TrimEnd('\r', '\n');
             return string.Format(
                 "{0}; {1}; [#{2:D8}]; {3}; {4}",
                 string.IsNullOrEmpty(serialNumber) ? SerialNumber : serialNumber,
