@@ -36,7 +36,7 @@ namespace Brimerel.MIP.Platform.Instrument.Example
             else
             {
                 communication = new SerialCommunication();
-                communication.SetConnectionParameters(string.Format("<Communication type=\"Serial\"><Configuration><PortName>{0}</PortName></Configuration></Communication>", args[1]));
+                communication.SetConnectionParameters(string.Format("<Communication type=\"Serial\"><Configuration><PortName>{0}</PortName><SerialNumber>{0}</SerialNumber></Configuration></Communication>", args[1]));
                 productId = InstrumentIdentification.FLUOROSKAN_ID;
                 serialNumber = args[1];
             }

@@ -379,7 +379,7 @@ namespace Brimerel.MIP.Platform.Instrument
     /// <returns>True, if command sent, false otherwise.</returns>
     public bool SendCommand(string command)
     {
-      bool commandSent = true;
+      bool commandSent = false;
 
       try
       {
@@ -400,6 +400,7 @@ namespace Brimerel.MIP.Platform.Instrument
 
             // Add framing
             _serialPort.Write(new[] { (byte)ETX }, 0, 1);
+            commandSent = true;
 
             // Send event
             OnCommand(command);

@@ -90,6 +90,7 @@ namespace Brimerel.MIP.Platform.Instrument.Tests
             Assert.True(_serial.Abort());
             _serial.Disconnect();
             Assert.False(_serial.IsConnected);
+            Assert.False(_serial.SendCommand("VER"));
             Assert.False(_serial.Abort());
             Assert.Empty(_errors);
         }
