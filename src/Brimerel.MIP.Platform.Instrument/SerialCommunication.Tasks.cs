@@ -78,7 +78,7 @@ namespace Brimerel.MIP.Platform.Instrument
           }
         },
         _heartbeatCancellationSource.Token,
-        TaskCreationOptions.LongRunning);
+        TaskCreationOptions.LongRunning).Unwrap();
     }
 
     /// <summary>
@@ -91,7 +91,8 @@ namespace Brimerel.MIP.Platform.Instrument
         _heartbeatCancellationSource.Cancel();
         if (_heartbeatTask != null)
         {
-          _heartbeatTask.Wait();
+          // Waits for the whole loop; a failed heartbeat write does not fail the caller
+          Task.WaitAny(_heartbeatTask);
           _heartbeatTask = null;
         }
 

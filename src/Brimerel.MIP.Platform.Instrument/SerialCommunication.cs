@@ -218,6 +218,9 @@ namespace Brimerel.MIP.Platform.Instrument
     /// </summary>
     public void Dispose()
     {
+      StopHeartbeatTask();
+      StopWatcher();
+
       if (_serialPort != null)
       {
         try
@@ -296,6 +299,9 @@ namespace Brimerel.MIP.Platform.Instrument
       }
       catch (Exception e)
       {
+        _serialPort?.Dispose();
+        _serialPort = null;
+
         if (sendErrorEvent)
         {
           CommunicationMessageEventArgs logMessage = new CommunicationMessageEventArgs

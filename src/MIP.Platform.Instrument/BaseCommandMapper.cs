@@ -86,7 +86,10 @@ namespace Brimerel.MIP.Platform.Instrument
         /// <summary>
         /// Dispose the command mapper
         /// </summary>
-        public virtual void Dispose() { }
+        public virtual void Dispose()
+        {
+            _timeOut.Dispose();
+        }
 
         /// <summary>
         /// Handshake commands to execute right after the HS version of commands are executed

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
+using System.Threading;
 using Brimerel.MIP.Platform.Domain;
 using Xunit;
 
@@ -98,6 +99,25 @@ namespace Brimerel.MIP.Platform.Instrument.Tests
 
             _poller.PollNow();
             Assert.Equal(new[] { "FC0003", "FC0004" }, _found.Select(i => i.SerialNumber).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void APollWhoseHandlerThrowsDoesNotStopLaterPolls()
+        {
+            var thrown = 0;
+            _poller.NewInstrument += (s, e) =>
+            {
+                if (Interlocked.Exchange(ref thrown, 1) == 0)
+                {
+                    throw new InvalidOperationException("handler failed");
+                }
+            };
+            Plug(@"USB\VID_0AB6&PID_0165\FC0005", "HID-compliant device", "HidUsb");
+            Found("FC0005");
+            Assert.True(Poll.Until(() => thrown == 1));
+
+            Plug(@"USB\VID_0AB6&PID_0165\FC0006", "HID-compliant device", "HidUsb");
+            Found("FC0006");
         }
 
         private void Plug(string pnpDeviceId, string name, string service, string classGuid = "{745a17a0-74d3-11d0-b6fe-00a0c90f57da}")

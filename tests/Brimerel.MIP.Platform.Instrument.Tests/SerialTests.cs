@@ -113,6 +113,20 @@ namespace Brimerel.MIP.Platform.Instrument.Tests
             Assert.False(_serial.IsConnected);
         }
 
+        [Fact]
+        public void DisposingAConnectedLinkStopsWatchingIt()
+        {
+            var responses = new BlockingCollection<string>();
+            _serial.NewResponse += (s, e) => responses.Add(e.Message);
+            Connect(3);
+            Write("\u0002VER 1.0\u0003");
+            Assert.Equal("VER 1.0", Poll.Take(responses));
+
+            _serial.Dispose();
+
+            Assert.False(Poll.Until(() => _errors.Count > 0, 5000), "a disposed link reported the instrument as silent");
+        }
+
         private static XmlElement Element(string xml)
         {
             var document = new XmlDocument();

@@ -54,6 +54,7 @@ namespace Brimerel.MIP.Platform.Instrument.Tests
             Assert.Equal(CommunicationMessageType.Error, error.Type);
             Assert.Equal("NOTPLUGGED", error.SerialNumber);
             Assert.Equal("Cannot connect to the instrument NOTPLUGGED over USB.", error.Message);
+            usb.Disconnect();
             Assert.False(usb.IsConnected);
         }
 

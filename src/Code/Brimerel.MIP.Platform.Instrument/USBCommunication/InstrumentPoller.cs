@@ -42,7 +42,7 @@ namespace Brimerel.MIP.Platform.Instrument
         /// <summary>
         /// Instruments which were found by poller
         /// </summary>
-        private readonly Dictionary<string, InstrumentInfo> _foundInstruments = new Dictionary<string, InstrumentInfo>();
+        private readonly ConcurrentDictionary<string, InstrumentInfo> _foundInstruments = new ConcurrentDictionary<string, InstrumentInfo>();
 
         /// <summary>
         ///     Initializes a new instance of the <see cref="InstrumentPoller" /> class.
@@ -239,86 +239,92 @@ namespace Brimerel.MIP.Platform.Instrument
             {
                 _isPolling = true;
 
-                // find all usb devices based on supported pids
-                var foundDevices = new ConcurrentDictionary<string, InstrumentInfo>();
-                Parallel.ForEach(_availableUSBInstrumentsTypes.Keys, (pid) =>
+                try
                 {
-                    GetUsbInsturmentSerials(pid).ForEach(s =>
-                        {
-                            foundDevices.TryAdd(
-                               s,
-                               new InstrumentInfo
-                               {
-                                   InstType = InstrumentIdentification.GetInstrumentType(pid),
-                                   SerialNumber = s,
-                                   State = InstrumentState.Found
-                               });
-                        });
-                });
-
-                // add virtual
-                foreach (var device in GetVirtualSerialInstrument())
-                {
-                    foundDevices.TryAdd(device.SerialNumber, device);
-                }
-
-                var previousFoundSerials = _foundInstruments.Select(i => i.Value.SerialNumber);
-                var nowFoundSerials = foundDevices.Keys;
-
-                // remove ignore list
-                var added = nowFoundSerials.Except(previousFoundSerials).ToList();
-                var removed = previousFoundSerials.Except(nowFoundSerials).ToList();
-                var notChanged = previousFoundSerials.Except(removed).ToList();
-                lock (_ignoreList)
-                {
-                    foreach (var ignore in _ignoreList)
+                    // find all usb devices based on supported pids
+                    var foundDevices = new ConcurrentDictionary<string, InstrumentInfo>();
+                    Parallel.ForEach(_availableUSBInstrumentsTypes.Keys, (pid) =>
                     {
-                        if (added.Contains(ignore))
-                        {
-                            added.Remove(ignore);
-                        }
+                        GetUsbInsturmentSerials(pid).ForEach(s =>
+                            {
+                                foundDevices.TryAdd(
+                                   s,
+                                   new InstrumentInfo
+                                   {
+                                       InstType = InstrumentIdentification.GetInstrumentType(pid),
+                                       SerialNumber = s,
+                                       State = InstrumentState.Found
+                                   });
+                            });
+                    });
 
-                        if (notChanged.Contains(ignore))
-                        {
-                            notChanged.Remove(ignore);
-                        }
+                    // add virtual
+                    foreach (var device in GetVirtualSerialInstrument())
+                    {
+                        foundDevices.TryAdd(device.SerialNumber, device);
+                    }
 
-                        if (removed.Contains(ignore))
+                    var previousFoundSerials = _foundInstruments.Select(i => i.Value.SerialNumber);
+                    var nowFoundSerials = foundDevices.Keys;
+
+                    // remove ignore list
+                    var added = nowFoundSerials.Except(previousFoundSerials).ToList();
+                    var removed = previousFoundSerials.Except(nowFoundSerials).ToList();
+                    var notChanged = previousFoundSerials.Except(removed).ToList();
+                    lock (_ignoreList)
+                    {
+                        foreach (var ignore in _ignoreList)
                         {
-                            removed.Remove(ignore);
+                            if (added.Contains(ignore))
+                            {
+                                added.Remove(ignore);
+                            }
+
+                            if (notChanged.Contains(ignore))
+                            {
+                                notChanged.Remove(ignore);
+                            }
+
+                            if (removed.Contains(ignore))
+                            {
+                                removed.Remove(ignore);
+                            }
                         }
                     }
+
+                    notChanged.ForEach(
+                        serialNumber =>
+                            {
+                                // instrument is found since not in LostInstrument list -> update timestamp
+                                var instrument = _foundInstruments[serialNumber];
+                                instrument.LastSeen = DateTime.UtcNow;
+                            });
+
+                    removed.ForEach(
+                        serialNumber =>
+                            {
+                                // instrument not found since not in NewInstrument list -> lost
+                                var instrument = _foundInstruments[serialNumber];
+                                instrument.State = InstrumentState.Lost;
+                                this.LostInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = instrument });
+                                _foundInstruments.TryRemove(serialNumber, out _);
+                            });
+
+                    // INSTRUMENT FOUND
+                    added.ForEach(
+                        serialNumber =>
+                            {
+                                // save and notify
+                                var newInstrument = foundDevices[serialNumber];
+                                newInstrument.LastSeen = DateTime.UtcNow;
+                                _foundInstruments.TryAdd(serialNumber, newInstrument);
+                                this.NewInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = newInstrument });
+                            });
                 }
-
-                notChanged.ForEach(
-                    serialNumber =>
-                        {
-                            // instrument is found since not in LostInstrument list -> update timestamp
-                            var instrument = _foundInstruments[serialNumber];
-                            instrument.LastSeen = DateTime.UtcNow;
-                        });
-
-                removed.ForEach(
-                    serialNumber =>
-                        {
-                            // instrument not found since not in NewInstrument list -> lost
-                            var instrument = _foundInstruments[serialNumber];
-                            instrument.State = InstrumentState.Lost;
-                            this.LostInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = instrument });
-                            _foundInstruments.Remove(serialNumber);
-                        });
-
-                // INSTRUMENT FOUND
-                added.ForEach(
-                    serialNumber =>
-                        {
-                            // save and notify
-                            var newInstrument = foundDevices[serialNumber];
-                            newInstrument.LastSeen = DateTime.UtcNow;
-                            _foundInstruments.Add(serialNumber, newInstrument);
-                            this.NewInstrument?.Invoke(this, new InstrumentInfoEventArgs { Instrument = newInstrument });
-                        });
-                this._isPolling = false;
+                finally
+                {
+                    this._isPolling = false;
+                }
             }
         }
 

@@ -209,9 +209,11 @@ namespace Brimerel.MIP.Platform.Instrument
             this._waitReceive = false;
             this._waitError = false;
 
-            _cancelationTokenSource.Cancel();
+            _cancelationTokenSource?.Cancel();
 
-            while (_waitErrorTask.Status == TaskStatus.Running && _waitResponseTask.Status == TaskStatus.Running)
+            // wait for both listeners, but not for the one that calls this (an error seen by the error listener disconnects)
+            while ((_waitErrorTask?.Status == TaskStatus.Running && _waitErrorTask.Id != Task.CurrentId)
+                || (_waitResponseTask?.Status == TaskStatus.Running && _waitResponseTask.Id != Task.CurrentId))
             {
                 Thread.Sleep(100);
             }
@@ -426,8 +428,7 @@ namespace Brimerel.MIP.Platform.Instrument
         {
             if (disposing && _usbDevice != IntPtr.Zero)
             {
-                this._usbDll.USBClose(this._usbDevice);
-                this._usbDevice = IntPtr.Zero;
+                this.Disconnect();
             }
         }
     }
