@@ -49,9 +49,9 @@ namespace Brimerel.MIP.Platform.Instrument
     }
 
     /// <summary>
-    /// Start heatbeat task.
+    /// Start heartbeat task.
     /// </summary>
-    private void StartHeatbeatTask()
+    private void StartHeartbeatTask()
     {
       _heartbeatCancellationSource = new CancellationTokenSource();
 

@@ -318,7 +318,7 @@ namespace Brimerel.MIP.Platform.Instrument
       }
 
       StartWatcher();
-      StartHeatbeatTask();
+      StartHeartbeatTask();
 
       return true;
     }
