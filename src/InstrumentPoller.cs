@@ -54,7 +54,7 @@ namespace Brimerel.MIP.Platform.Instrument
                 return;
             }
 
-            var foundInstruments = new Dictionary<short, string>
+            var supportedInstruments = new Dictionary<short, string>
                                        {
                                          {357 , "Multiskan&FC"},
                                          {1510 ,"Multiskan&GO"},
@@ -63,7 +63,7 @@ namespace Brimerel.MIP.Platform.Instrument
                                          {3020,"VarioskanLUX"}
                                        };
 
-            SetSupportedInstruments(foundInstruments);
+            SetSupportedInstruments(supportedInstruments);
 
             // We poll on background for usb insertion and removal
             _usbWatcher = new ManagementEventWatcher();
@@ -245,7 +245,7 @@ namespace Brimerel.MIP.Platform.Instrument
                     var foundDevices = new ConcurrentDictionary<string, InstrumentInfo>();
                     Parallel.ForEach(_availableUSBInstrumentsTypes.Keys, (pid) =>
                     {
-                        GetUsbInsturmentSerials(pid).ForEach(s =>
+                        GetUsbInstrumentSerials(pid).ForEach(s =>
                             {
                                 foundDevices.TryAdd(
                                    s,
@@ -333,7 +333,7 @@ namespace Brimerel.MIP.Platform.Instrument
         /// </summary>
         /// <param name="pid">The product id</param>
         /// <returns>List of serials or empty ones</returns>
-        private List<string> GetUsbInsturmentSerials(short pid)
+        private List<string> GetUsbInstrumentSerials(short pid)
         {
             var interfaces = new List<string>();
 
