@@ -557,10 +557,9 @@ namespace Brimerel.MIP.Platform.Instrument
         /// <param name="eventHandler">The event to raise.</param>
         private void HandleEvent<T>(T ea, EventHandler<T> eventHandler)
         {
-            var handler = eventHandler;
-            if(handler != null)
+            if(eventHandler != null)
             {
-                handler(this, ea);
+                eventHandler(this, ea);
             }
         }
 
@@ -573,10 +572,9 @@ namespace Brimerel.MIP.Platform.Instrument
         /// <param name="eventHandler">The event to raise.</param>
         private void HandleEvent<T>(object sender, T ea, EventHandler<T> eventHandler)
         {
-            var handler = eventHandler;
-            if(handler != null)
+            if(eventHandler != null)
             {
-                handler(sender, ea);
+                eventHandler(sender, ea);
             }
         }
 

@@ -72,14 +72,12 @@ namespace Brimerel.MIP.Platform.Instrument
     public override IUserActionPackage GetUserAction()
     {
       UserActionPackageBase userActionPackage = new UserActionPackageBase { Id = Id };
-      IUserActionPackage package = userActionPackage;
-
-      package.Message = Message;
-      package.TimeExpired = TimeExpired;
-      package.TimeExpiredOrUserAction = TimeExpiredOrUserAction;
-      package.UserAction = UserAction;
-      package.PauseTime = PauseWait;
-      package.AddEntryToRunLog = AddEntryToRunLog;
+      userActionPackage.Message = Message;
+      userActionPackage.TimeExpired = TimeExpired;
+      userActionPackage.TimeExpiredOrUserAction = TimeExpiredOrUserAction;
+      userActionPackage.UserAction = UserAction;
+      userActionPackage.PauseTime = PauseWait;
+      userActionPackage.AddEntryToRunLog = AddEntryToRunLog;
 
       return userActionPackage;
     }

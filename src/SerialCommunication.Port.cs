@@ -216,10 +216,9 @@ namespace Brimerel.MIP.Platform.Instrument
     /// <param name="eventHandler">Event handler.</param>
     private void HandleEvent<T>(object sender, T e, EventHandler<T> eventHandler)
     {
-      EventHandler<T> handler = eventHandler;
-      if (handler != null)
+      if (eventHandler != null)
       {
-        handler(sender, e);
+        eventHandler(sender, e);
       }
     }
 
@@ -232,10 +231,9 @@ namespace Brimerel.MIP.Platform.Instrument
     /// <param name="eventHandler">Event handler.</param>
     private void HandleEventAsync<T>(object sender, T e, EventHandler<T> eventHandler)
     {
-      EventHandler<T> handler = eventHandler;
-      if (handler != null)
+      if (eventHandler != null)
       {
-        Task.Factory.StartNew(() => handler(sender, e));
+        Task.Factory.StartNew(() => eventHandler(sender, e));
       }
     }
   }
